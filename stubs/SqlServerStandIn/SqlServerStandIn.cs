@@ -20,7 +20,7 @@ namespace Stubs
 		private TcpListener _listener;
 		private List<KeyValuePair<string, object>> _row;
 		private Action<string> _onScript;
-		public List<string> Scripts = new List<string>();
+		public List<string> Scripts { get; } = new List<string>();
 
 		public SqlServerStandIn(int port, List<KeyValuePair<string, object>> row, Action<string> onScript = null)
 		{
