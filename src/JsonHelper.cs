@@ -60,6 +60,7 @@ BEGIN
 	IF @table_not_found_count != 0
 	BEGIN
 		SELECT TOP 1 @table_not_found_item = [TABLE] FROM @table_not_found
+		RAISERROR(N'Table Not Found: ''%s''', 16, 1, @table_not_found_item);
 		RETURN
 	END
 
@@ -79,7 +80,7 @@ DECLARE
 	, @ReturnCode INT
 	, @ResultSet NVARCHAR(MAX)
 	, @SchemaResultSetSelect NVARCHAR(4000)
-	, @SchemaResultSet NVARCHAR(4000)
+	, @SchemaResultSet NVARCHAR(MAX)
 	, @SQLString NVARCHAR(4000)
 	, @RowCountSelect NVARCHAR(4000)
 	, @Json NVARCHAR(MAX)
@@ -130,7 +131,7 @@ FROM sys.dm_exec_describe_first_result_set (
 			, @Result_Set_OUT = @SchemaResultSet OUTPUT;
 	END TRY
 	BEGIN CATCH
-		RETURN
+		THROW;
 	END CATCH
 
 	BEGIN TRY
@@ -140,7 +141,7 @@ FROM sys.dm_exec_describe_first_result_set (
 			, @Result_Set_OUT = @ResultSet OUTPUT;
 	END TRY
 	BEGIN CATCH
-		RETURN
+		THROW;
 	END CATCH
 
 	BEGIN TRY
@@ -148,7 +149,7 @@ FROM sys.dm_exec_describe_first_result_set (
 		SELECT @SchemaName AS [schema_name], @TableName AS [table_name], @SchemaResultSet AS [schema_result_set], @ResultSet AS [result_set];
 	END TRY
 	BEGIN CATCH
-		RETURN
+		THROW;
 	END CATCH
 
 FETCH NEXT FROM MY_CURSOR INTO @SchemaName, @TableName
@@ -174,7 +175,7 @@ BEGIN TRY
 		, @Result_Set_OUT = @SchemaResultSet OUTPUT;
 END TRY
 BEGIN CATCH
-	RETURN
+	THROW;
 END CATCH
 
 BEGIN TRY
@@ -184,7 +185,7 @@ BEGIN TRY
 		, @Result_Set_OUT = @ResultSet OUTPUT;
 END TRY
 BEGIN CATCH
-	RETURN
+	THROW;
 END CATCH
 
 
