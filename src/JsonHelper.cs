@@ -275,7 +275,7 @@ BEGIN
 END
 
 DECLARE @SchemaResultSetSelect NVARCHAR(4000)
-	, @SchemaResultSet NVARCHAR(4000)
+	, @SchemaResultSet NVARCHAR(MAX)
 	, @SQLString NVARCHAR(4000)
 	, @ParmDefinition NVARCHAR(4000)
 	, @SchemaName NVARCHAR(255)
@@ -433,6 +433,7 @@ ON i.[TABLE_SCHEMA] = t.[schema_name]
 AND i.[TABLE_NAME] = t.[table_name]
 OPEN MY_CURSOR
 FETCH NEXT FROM MY_CURSOR INTO  @SchemaName, @TableName, @SchemaResultSet
+BEGIN TRANSACTION;
 WHILE @@FETCH_STATUS = 0
 BEGIN
 	BEGIN TRY
@@ -484,6 +485,7 @@ BEGIN
 		)
 		BEGIN
 			SET @error_message = 'Invalid column definition in JSON file for table: ''' + @SchemaName + '.' + @TableName + ''''
+			ROLLBACK TRANSACTION;
 			SELECT @return_code AS [return code], @error_message AS [error message]
 			RETURN
 		END
@@ -540,6 +542,7 @@ BEGIN
 		IF @WithSTR IS NULL 
 		BEGIN
 			SET @error_message = 'get column list with datatypes: No Column(s) found' 
+			ROLLBACK TRANSACTION;
 			SELECT @return_code AS [return code], @error_message AS [error message]
 			RETURN
 		END
@@ -571,6 +574,7 @@ BEGIN
 	END TRY
 	BEGIN CATCH
 		SET @error_message = 'Import Failed: ' + ERROR_MESSAGE()
+		IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION;
 		SELECT @return_code AS [return code], @error_message AS [error message]
 		RETURN
 	END CATCH
@@ -579,6 +583,7 @@ BEGIN
 END
 CLOSE MY_CURSOR
 DEALLOCATE MY_CURSOR
+COMMIT TRANSACTION;
 
 SET @return_code = 0;
 SET @error_message = '';
