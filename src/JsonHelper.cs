@@ -224,7 +224,6 @@ SELECT CAST(('[exported_tables]:' + @tables  + ',[end]' + @Json) AS VARBINARY(MA
 				SQLDatabaseWrapper db = new SQLDatabaseWrapper(_connectionString);
 				try
 				{
-					var stringFile = file.Replace("'", "''");
 					var query = $@"DECLARE @db_name AS NVARCHAR(256) = '{EscapeSqlLiteral(dbName)}',   @return_code AS INT = 1
   , @error_message AS NVARCHAR(2000) = '<not set>'
   , @DatabaseNameOverrideOption NVARCHAR(1) = N'{EscapeSqlLiteral(overrideDestinationTables)}'
@@ -302,7 +301,7 @@ DECLARE @ServerName NVARCHAR(255)
 	, @EndTime DATETIME
 	;
 
-SELECT @RowJson = CAST(N'{stringFile}' AS NVARCHAR(MAX));
+SELECT @RowJson = CAST(N'{EscapeSqlLiteral(file)}' AS NVARCHAR(MAX));
 SET @RowJson =  JSON_MODIFY(@RowJson,'$.database_name', @db_name);
 SELECT 
 	@sql_platform = [sql_platform]
